@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="FENMETROPadokService.asmx.cs" Class="FENMETRO.CallPadokWS.FENMETROPadokService" %>
