@@ -200,7 +200,14 @@ namespace FENMETRO.CallPadokNET
                     sArguments = string.Format("/cmdFile:\"{0}\" /svc", sPoRDFilePath);
                 else
                     sArguments = string.Format("/cmdFile:\"{0}\"", sPoRDFilePath);
-                Process.Start(sPadokFilePath, sArguments);
+                Process padok = Process.Start(sPadokFilePath, sArguments);
+                if (bTempPoRDFile)
+                {
+                    // the started PaDok reads the temp command file: delete it when PaDok has exited
+                    padok.EnableRaisingEvents = true;
+                    padok.Exited += delegate { try { File.Delete(sPoRDFilePath); } catch { } };
+                    bTempPoRDFile = false;
+                }
 
                 rc.ErrorCode = PADOK_ERROR_SUCCESS;
             }

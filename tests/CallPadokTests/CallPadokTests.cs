@@ -77,6 +77,17 @@ namespace FENMETRO.CallPadokTests
         }
 
         [Fact]
+        public void ExecuteCommandXmlAsyncRunsTheCommandsInPadok()
+        {
+            string resultFile = Path.GetTempFileName() + ".result.xml";
+
+            XmlDocument response = Soap("ExecuteCommandXmlAsync", "sCmdXml", CommandXml(resultFile));
+
+            Assert.Equal("0", Result(response, "ErrorCode"));
+            AssertPadokRan(resultFile);
+        }
+
+        [Fact]
         public void SynchronousCallsAnswer132ForBadCommands()
         {
             XmlDocument badXml = Soap("ExecuteCommandXml", "sCmdXml", "<mcc_cmd_file><command_list>");
