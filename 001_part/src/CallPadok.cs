@@ -3,6 +3,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Xml;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -101,7 +102,7 @@ namespace FENMETRO.CallPadokNET
                 }
 
                 rc.ErrorCode = PADOK_ERROR_UNKNOWN; // general error code
-                string sCmdEventName = string.Format("CALL_PADOK_CMD_{0}", DateTime.Now.Ticks);
+                string sCmdEventName = string.Format("CALL_PADOK_CMD_{0}", Guid.NewGuid());
                 AppendNodeAndAttrib(xmlDoc, mcc_cmd_file, "sync_event", "name", sCmdEventName);
 
                 sPoRDFilePath = Path.GetTempFileName();
@@ -119,8 +120,9 @@ namespace FENMETRO.CallPadokNET
                     sArguments = string.Format("/cmdFile:\"{0}\" /svc", sPoRDFilePath);
                 else
                     sArguments = string.Format("/cmdFile:\"{0}\"", sPoRDFilePath);
-                Process.Start(sPadokFilePath, sArguments);
-                evWaitHandle.WaitOne();
+                Process padok = Process.Start(sPadokFilePath, sArguments);
+                // wait for PaDok's event, or until PaDok has exited without setting it
+                while (!evWaitHandle.WaitOne(100) && !padok.HasExited) { }
 
                 XmlDocument xmlResultDoc = new XmlDocument();
                 xmlResultDoc.XmlResolver = null;
@@ -197,9 +199,9 @@ namespace FENMETRO.CallPadokNET
                 rc.ErrorCode = PADOK_ERROR_UNKNOWN; // general error code
                 string sArguments;
                 if (bServiceMode)
-                    sArguments = string.Format("/cmdFile:\"{0}\" /svc", sPoRDFilePath);
+                    sArguments = string.Format("/cmdFile:{0} /svc", QuoteArgument(sPoRDFilePath));
                 else
-                    sArguments = string.Format("/cmdFile:\"{0}\"", sPoRDFilePath);
+                    sArguments = string.Format("/cmdFile:{0}", QuoteArgument(sPoRDFilePath));
                 Process padok = Process.Start(sPadokFilePath, sArguments);
                 if (bTempPoRDFile)
                 {
@@ -235,6 +237,13 @@ namespace FENMETRO.CallPadokNET
             }
 
             return rc;
+        }
+
+        // quotes a command line argument so that a quote in it can't end it: the quote is escaped, backslashes before it or at the end are doubled
+        private string QuoteArgument(string sArgument)
+        {
+            sArgument = Regex.Replace(sArgument, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(sArgument, @"(\\+)$", @"$1$1") + "\"";
         }
 
         private void AppendNodeAndAttrib(XmlDocument doc, XmlNode parent, string sNodeName, string sAttribName, string sAttribValue)

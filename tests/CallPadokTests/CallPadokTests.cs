@@ -74,6 +74,12 @@ namespace FENMETRO.CallPadokTests
             Assert.Equal("0", Result(response, "ErrorCode"));
             AssertPadokRan(resultFile);
             Assert.True(File.Exists(cmdFile), "the caller's command file stays");
+
+            // a quote in the path stays part of PaDok's /cmdFile argument
+            string quotedCmdFile = cmdFile + "\" x.xml", quotedResultFile = cmdFile + ".quoted.result.xml";
+            File.WriteAllText(quotedCmdFile, CommandXml(quotedResultFile));
+            Assert.Equal("0", Result(Soap("ExecuteCommandFileAsync", "sCmdFilePath", quotedCmdFile), "ErrorCode"));
+            AssertPadokRan(quotedResultFile);
         }
 
         [Fact]
@@ -85,6 +91,19 @@ namespace FENMETRO.CallPadokTests
 
             Assert.Equal("0", Result(response, "ErrorCode"));
             AssertPadokRan(resultFile);
+        }
+
+        [Fact]
+        public void ExecuteCommandXmlAnswersPadoksResult()
+        {
+            // no result_file: CallPadok names a temp file; the call returns once PaDok has exited
+            XmlDocument response = Soap("ExecuteCommandXml", "sCmdXml", "<mcc_cmd_file><command_list><open_doc/><print_doc/></command_list></mcc_cmd_file>");
+
+            Assert.Equal("0", Result(response, "ErrorCode"));
+            XmlDocument result = new XmlDocument();
+            result.LoadXml(Result(response, "ResultXml"));
+            Assert.NotNull(result.SelectSingleNode("/mcc_result_file/open_doc"));
+            Assert.NotNull(result.SelectSingleNode("/mcc_result_file/print_doc"));
         }
 
         [Fact]
