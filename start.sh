@@ -5,7 +5,7 @@ set -e
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
-WEB=$PWD/002_CallPadokWS/src/CallPadokWS
+WEB=$PWD/CallPadokWS
 URL=http://127.0.0.1:$PORT/FENMETROPadokService.asmx
 dotnet build -v q -nologo
 mkdir -p run/tmp
