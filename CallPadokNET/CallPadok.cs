@@ -55,7 +55,7 @@ namespace FENMETRO.CallPadokNET
         {
             ExecCmdRet rc = new ExecCmdRet();
             bool bServiceModeLoc = bServiceMode;
-            string sPoRDFilePath = null;
+            string sCmdFilePath = null;
             string sResultFilePath = null;
             bool bTempResultFile = false;
             string sEventName = null;
@@ -105,8 +105,8 @@ namespace FENMETRO.CallPadokNET
                 string sCmdEventName = string.Format("CALL_PADOK_CMD_{0}", Guid.NewGuid());
                 AppendNodeAndAttrib(xmlDoc, mcc_cmd_file, "sync_event", "name", sCmdEventName);
 
-                sPoRDFilePath = Path.GetTempFileName();
-                xmlDoc.Save(sPoRDFilePath);
+                sCmdFilePath = Path.GetTempFileName();
+                xmlDoc.Save(sCmdFilePath);
 
                 if(!File.Exists(sPadokFilePath))
                 {
@@ -117,9 +117,9 @@ namespace FENMETRO.CallPadokNET
                 evWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, sCmdEventName);
                 string sArguments;
                 if (bServiceMode)
-                    sArguments = string.Format("/cmdFile:\"{0}\" /svc", sPoRDFilePath);
+                    sArguments = string.Format("/cmdFile:\"{0}\" /svc", sCmdFilePath);
                 else
-                    sArguments = string.Format("/cmdFile:\"{0}\"", sPoRDFilePath);
+                    sArguments = string.Format("/cmdFile:\"{0}\"", sCmdFilePath);
                 Process padok = Process.Start(sPadokFilePath, sArguments);
                 // wait for PaDok's event, or until PaDok has exited without setting it
                 while (!evWaitHandle.WaitOne(100) && !padok.HasExited) { }
@@ -152,9 +152,9 @@ namespace FENMETRO.CallPadokNET
 
             if (evWaitHandle != null)
                 evWaitHandle.Close();
-            if (!string.IsNullOrEmpty(sPoRDFilePath))
+            if (!string.IsNullOrEmpty(sCmdFilePath))
             {
-                try { File.Delete(sPoRDFilePath); }
+                try { File.Delete(sCmdFilePath); }
                 catch { }
             }
             if (bTempResultFile && !string.IsNullOrEmpty(sResultFilePath))
@@ -174,8 +174,8 @@ namespace FENMETRO.CallPadokNET
         protected ExecCmdRetAsync ExecuteCommandAsync(string sPadokFilePath, string sCommand, bool bCommandFile, bool bServiceMode)
         {
             ExecCmdRetAsync rc = new ExecCmdRetAsync();
-            string sPoRDFilePath = null;
-            bool bTempPoRDFile = false;
+            string sCmdFilePath = null;
+            bool bTempCmdFile = false;
 
             try
             {
@@ -184,31 +184,31 @@ namespace FENMETRO.CallPadokNET
                     throw new FileNotFoundException(string.Format("Das System kannn die angegebene Datei \"{0}\" nicht finden!", sPadokFilePath));
 
                 if (bCommandFile)
-                    sPoRDFilePath = sCommand;
+                    sCmdFilePath = sCommand;
                 else
                 { 
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.XmlResolver = null;
                     xmlDoc.LoadXml(sCommand);
                     rc.ErrorCode = PADOK_ERROR_UNKNOWN; // general error code
-                    sPoRDFilePath = Path.GetTempFileName();
-                    xmlDoc.Save(sPoRDFilePath);
-                    bTempPoRDFile = true;
+                    sCmdFilePath = Path.GetTempFileName();
+                    xmlDoc.Save(sCmdFilePath);
+                    bTempCmdFile = true;
                 }
 
                 rc.ErrorCode = PADOK_ERROR_UNKNOWN; // general error code
                 string sArguments;
                 if (bServiceMode)
-                    sArguments = string.Format("/cmdFile:{0} /svc", QuoteArgument(sPoRDFilePath));
+                    sArguments = string.Format("/cmdFile:{0} /svc", QuoteArgument(sCmdFilePath));
                 else
-                    sArguments = string.Format("/cmdFile:{0}", QuoteArgument(sPoRDFilePath));
+                    sArguments = string.Format("/cmdFile:{0}", QuoteArgument(sCmdFilePath));
                 Process padok = Process.Start(sPadokFilePath, sArguments);
-                if (bTempPoRDFile)
+                if (bTempCmdFile)
                 {
                     // the started PaDok reads the temp command file: delete it when PaDok has exited
                     padok.EnableRaisingEvents = true;
-                    padok.Exited += delegate { try { File.Delete(sPoRDFilePath); } catch { } };
-                    bTempPoRDFile = false;
+                    padok.Exited += delegate { try { File.Delete(sCmdFilePath); } catch { } };
+                    bTempCmdFile = false;
                 }
 
                 rc.ErrorCode = PADOK_ERROR_SUCCESS;
@@ -230,9 +230,9 @@ namespace FENMETRO.CallPadokNET
                     MessageBox.Show(rc.ErrorText, "FENMETRO PaDok", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
-            if (bTempPoRDFile && !string.IsNullOrEmpty(sPoRDFilePath))
+            if (bTempCmdFile && !string.IsNullOrEmpty(sCmdFilePath))
             {
-                try { File.Delete(sPoRDFilePath); }
+                try { File.Delete(sCmdFilePath); }
                 catch { }
             }
 
