@@ -38,9 +38,9 @@ namespace FENMETRO.CallPadokWS
         [WebMethod(Description = "Führt die per Kommandodatei übergebenen FENMETRO PaDok-Kommandos aus und liefert die Ergebnisse der Kommandoabarbeitung zurück.")]
         public ExecCmdRet ExecuteCommandFile(string sCmdFilePath)
         {
-            string sXmlPath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
+            string sPadokFilePath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
             CallPadok callPadok = new CallPadok();
-            return callPadok.ExecuteCommandFile(sXmlPath, sCmdFilePath, true);
+            return callPadok.ExecuteCommandFile(sPadokFilePath, sCmdFilePath, true);
         }
 
 
@@ -54,9 +54,9 @@ namespace FENMETRO.CallPadokWS
         [WebMethod(Description = "Führt die per XML-String übergebenen FENMETRO PaDok-Kommandos aus und liefert die Ergebnisse der Kommandoabarbeitung zurück.")]
         public ExecCmdRet ExecuteCommandXml(string sCmdXml)
         {
-            string sXmlPath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
+            string sPadokFilePath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
             CallPadok callPadok = new CallPadok();
-            return callPadok.ExecuteCommandXml(sXmlPath, sCmdXml, true);
+            return callPadok.ExecuteCommandXml(sPadokFilePath, sCmdXml, true);
         }
 
 
@@ -70,9 +70,9 @@ namespace FENMETRO.CallPadokWS
         [WebMethod(Description = "Führt die per Kommandodatei übergebenen FENMETRO PaDok-Kommandos aus und liefert die Ergebnisse der Kommandoabarbeitung zurück.")]
         public ExecCmdRetAsync ExecuteCommandFileAsync(string sCmdFilePath)
         {
-            string sXmlPath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
+            string sPadokFilePath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
             CallPadok callPadok = new CallPadok();
-            return callPadok.ExecuteCommandFileAsync(sXmlPath, sCmdFilePath, true);
+            return callPadok.ExecuteCommandFileAsync(sPadokFilePath, sCmdFilePath, true);
         }
 
 
@@ -86,9 +86,9 @@ namespace FENMETRO.CallPadokWS
         [WebMethod(Description = "Führt die per XML-String übergebenen FENMETRO PaDok-Kommandos aus und liefert die Ergebnisse der Kommandoabarbeitung zurück.")]
         public ExecCmdRetAsync ExecuteCommandXmlAsync(string sCmdXml)
         {
-            string sXmlPath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
+            string sPadokFilePath = ConfigurationManager.AppSettings.Get("fenmetro_padok_file_path");
             CallPadok callPadok = new CallPadok();
-            return callPadok.ExecuteCommandXmlAsync(sXmlPath, sCmdXml, true);
+            return callPadok.ExecuteCommandXmlAsync(sPadokFilePath, sCmdXml, true);
         }
     }
 }
